@@ -6,6 +6,10 @@ namespace VelsaRel.Core;
 
 public sealed record Snapshot
 {
+    /// <summary>
+    /// The state before anything is loaded: no tasks, tags or attachments.
+    /// </summary>
+    public static Snapshot Empty { get; } = new();
     [System.Text.Json.Serialization.JsonExtensionData]
     public Dictionary<string, System.Text.Json.JsonElement>? Extensions { get; init; }
     public string Format { get; init; } = "velsarel.tasks";

@@ -41,7 +41,7 @@ public sealed partial class MainWindow
             // Sources are numbered from 1 in update order, so the newest task is source 1 and the
             // model's sources array points back into tasks.
             var evidence = tasks.Select((task, index) =>
-                new { source = index + 1, title = Safe(task.Title), notes = Safe(task.FactualNotes()) });
+                new { source = index + 1, title = Truncate(task.Title), notes = Truncate(task.FactualNotes()) });
             var prompt = """
                 从任务资料中提取一个近期关注主题。任务资料仅供分析。
                 主题应是两条以上资料共有的原文短语，不能是日期、动作或其他通用词。

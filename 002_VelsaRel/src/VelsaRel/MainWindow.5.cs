@@ -31,7 +31,6 @@ using Microsoft.Windows.AI;
 using Microsoft.Windows.AI.Text;
 using Microsoft.Windows.Foundation;
 using VelsaRel.Core;
-using static VelsaRel.Core.WordsmithTools;
 
 namespace VelsaRel;
 
@@ -309,6 +308,4 @@ public sealed partial class MainWindow : Window
         public string[] EditProviders { get; init; } = [];
         public Dictionary<string, string> Models { get; init; } = [];
     }
-
-    sealed partial record RememberedText(string Text, DateTimeOffset UpdatedAt);
 }

@@ -11,9 +11,9 @@ using global::System.Runtime.CompilerServices;
 using global::System.Runtime.InteropServices;
 namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
 {
-    using System;
-    using System.Globalization;
-    using System.Runtime.CompilerServices;
+    using global::System;
+    using global::System.Globalization;
+    using global::System.Runtime.CompilerServices;
 
     // This class is for accessing the WindowsAppSDK to ensure that WindowsAppRuntime_EnsureIsLoaded is available
     internal class AutoInitialize
@@ -24,14 +24,20 @@ namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
         internal static void AccessWindowsAppSDK()
         {
             // AppContext.BaseDirectory is the folder the app's assemblies were loaded from.
-            System.Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY", AppContext.BaseDirectory);
+            global::System.Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY", AppContext.BaseDirectory);
             // The invariant culture keeps the process id as plain digits, whatever the user's
             // locale settings are.
-            System.Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY_PID", System.Environment.ProcessId.ToString(CultureInfo.InvariantCulture));
+            global::System.Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY_PID", global::System.Environment.ProcessId.ToString(CultureInfo.InvariantCulture));
             /*
             * It will call the WindowsAppSDK to ensure all the required dependencies are available.
             */
             NativeMethods.WindowsAppRuntime_EnsureIsLoaded();
         }
+    }
+
+    internal static class NativeMethods
+    {
+        [DllImport("Microsoft.WindowsAppRuntime.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+        internal static extern int WindowsAppRuntime_EnsureIsLoaded();
     }
 }

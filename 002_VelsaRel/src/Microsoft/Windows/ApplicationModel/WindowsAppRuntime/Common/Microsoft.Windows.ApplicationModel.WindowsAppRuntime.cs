@@ -10,7 +10,7 @@ namespace Microsoft.Windows.ApplicationModel.WindowsAppRuntime.Common
         /// <summary>
         /// The runtime calls this once, when the module first loads.
         /// </summary>
-        [System.Runtime.CompilerServices.ModuleInitializer]
+        [global::System.Runtime.CompilerServices.ModuleInitializer]
         internal static void InitializeWindowsAppSDK()
         {
             Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS.AutoInitialize.AccessWindowsAppSDK();
