@@ -2,8 +2,8 @@
  * Handles two window commands: checking the App Installer channel for a newer package, and
  * exporting the current task snapshot to a file the user picks. Both report through Report and
  * turn expected exception types into a message. Export reads the snapshot once and refuses
- * locations inside DataFolder. It then does the file work off the UI thread, writing to a
- * temporary file that is moved into place only when complete.
+ * locations inside DataFolder. It then does the file work off the UI thread through
+ * ExportSnapshot, which writes to a temporary file that is moved into place only when complete.
  */
 using System.Collections.Immutable;
 using System.Runtime.InteropServices;
@@ -65,8 +65,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             // WinUI 3 desktop pickers need an owner window handle before they are shown.
             InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
             picker.FileTypeChoices.Add("完整备份", [".zip"]);
-            // The branch taken below depends on the snapshot's attachments, not on the extension
-            // the user picks.
+            // A bare manifest cannot carry attachment files, so .json is offered only without them.
             if (exportSnapshot.Attachments is not { Length: > 0 }) picker.FileTypeChoices.Add("任务清单", [".json"]);
             StorageFile? file = await picker.PickSaveFileAsync();
             if (file is null) return;
@@ -76,55 +75,8 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             // C:\App\Data2\t.zip passes and C:\App\data\t.zip is rejected.
             if (destination.StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(DataFolder)) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("请选择应用数据目录之外的位置。");
-            await Task.Run(() =>
-            {
-                string temporary = destination + ".tmp";
-                // The attachment folder name comes from the chosen file name, so VelsaRel.zip gives
-                // VelsaRel.files.
-                string files = Path.GetFileNameWithoutExtension(destination) + ".files";
-                try
-                {
-                    if (exportSnapshot.Attachments is { Length: > 0 })
-                    {
-                        if (Directory.Exists(files) && Directory.EnumerateFileSystemEntries(files).Any()) throw new IOException("附件文件夹已存在。请选择没有旧附件的位置。");
-                        using (FileStream output = File.Create(temporary))
-                        {
-                            // A non-empty in-memory copy is used when one exists, otherwise the
-                            // stored file; the using block closes the archive before anything is
-                            // moved.
-                            TaskStore.WriteArchive(output, exportSnapshot, attachmentNames, id =>
-                            {
-                                if (attachments.TryGetValue(id, out byte[]? bytes) && bytes.Length > 0) return new MemoryStream(bytes, false);
-                                return File.OpenRead(TaskStore.AttachmentPath(id));
-                            });
-                        }
-                        Directory.CreateDirectory(files);
-                        foreach (Attachment attachment in exportSnapshot.Attachments)
-                        {
-                            if (attachments.TryGetValue(attachment.Id, out byte[]? bytes) && bytes.Length > 0) File.WriteAllBytes(Path.Combine(files, TaskStore.ExportAttachmentName(attachment, attachmentNames)), bytes);
-                            else File.Copy(TaskStore.AttachmentPath(attachment.Id), Path.Combine(files, TaskStore.ExportAttachmentName(attachment, attachmentNames)));
-                        }
-                        string? group = Path.GetDirectoryName(files);
-                        string folder = Path.GetFileName(files);
-                        // An existing file named like the folder plus a dash suffix stops the
-                        // export.
-                        if (group is not null && Directory.GetFiles(group, folder + "-*").Length > 0) throw new IOException("附件文件夹名称冲突，请选择 ZIP 备份。");
-                        Directory.Move(files, Path.Combine(group is null ? folder : Path.Combine(group, folder)));
-                        File.Move(temporary, destination);
-                        return;
-                    }
-                    TaskStore.ExportJson(exportSnapshot, temporary);
-                    File.Move(temporary, destination);
-                }
-                catch (Exception)
-                {
-                    // Partial output is removed before the exception is rethrown for the outer
-                    // handler to report.
-                    if (Directory.Exists(files)) Directory.Delete(files, true);
-                    File.Delete(temporary);
-                    throw;
-                }
-            });
+            // The store writes a temporary file and moves it into place only when complete.
+            await Task.Run(() => ExportSnapshot(destination, exportSnapshot));
             Report("任务快照已导出。", InfoBarSeverity.Success);
         }
         catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException or COMException)

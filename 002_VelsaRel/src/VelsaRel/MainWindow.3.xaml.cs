@@ -77,6 +77,38 @@ public sealed partial class MainWindow : Window
     private Snapshot RestoreBackupFile(string path, Snapshot result) { return store.RestoreToNewLibrary(path, result); }
 
     /// <summary>
+    /// Shows what a picked backup holds. Restoring is offered while writing is allowed, and the store
+    /// refuses it unless this library is new; the restored tasks are then shown.
+    /// </summary>
+    private async Task ImportSnapshot()
+    {
+        try
+        {
+            var file = await OpenPicker(".zip", ".json").PickSingleFileAsync();
+            if (file is null) return;
+            string path = file.Path;
+            Snapshot backup = await Task.Run(() => InspectBackupFile(path));
+            var body = Stack(6);
+            body.Children.Add(Label($"{backup.Tasks.Length} 项任务，{backup.Tasks.Count(task => task.CompletedAt is null)} 项未完成，{(backup.Tags ?? []).Length} 个标签，{(backup.Attachments ?? []).Length} 个附件。", 14));
+            foreach (var task in backup.Tasks.Take(8)) body.Children.Add(Label("• " + task.Title, 13, false, Secondary));
+            if (await Dialog("备份内容", body, mayWrite ? "恢复到新库" : "", "关闭").ShowAsync() != ContentDialogResult.Primary || working) return;
+            Snapshot restored = await Task.Run(() => RestoreBackupFile(path, backup));
+            snapshot = restored;
+            expectedSnapshotId = restored.SnapshotId;
+            undo = null;
+            scheduledReminders = SyncSystemReminders();
+            LeaveModelSettings();
+            page = "all";
+            RenderPage();
+            Report("备份已恢复到新库。", InfoBarSeverity.Success, null);
+        }
+        catch (Exception error) when (error is IOException || error is InvalidDataException || error is UnauthorizedAccessException || error is System.Text.Json.JsonException || error is COMException)
+        {
+            Report("备份无法检查或恢复：" + error.Message, InfoBarSeverity.Error, null);
+        }
+    }
+
+    /// <summary>
     /// Keeps the state of one voice-capture dialog together; the shared Cancel token lets closing
     /// the dialog silence later recognizer callbacks.
     /// </summary>
@@ -220,8 +252,8 @@ public sealed partial class MainWindow : Window
             var name = existing?.OriginalFileName ?? source?.Name ?? "附件";
             long? size = existing is null ? source?.ByteCount : existing.ByteCount;
             var text = size.HasValue ? $"{name}  ·  {size:N0} B" : name;
-            UIElement entry = existing is not null ? Button(text, () => OpenAttachment(existing)) : Label(text, 13, false, null);
-            var remove = Button("移除", () => RemoveAttachment(draft, id));
+            UIElement entry = existing is not null ? Button(text, () => PreviewAttachment(existing)) : Label(text, 13, false, null);
+            var remove = Button("移除", () => DeleteAttachment(id));
             Name(remove, "移除附件 " + name);
             attachments.Children.Add(Split(entry, remove, false));
         }

@@ -50,7 +50,7 @@ public sealed partial class MainWindow : Window
         settingsContent.Children.Add(focus);
         settingsContent.Children.Add(Empty("用顿号或换行分隔主题，与之相关的待办可进入 Today 推荐。"));
         var local = new Button { Content = "用 Windows 本地模型拟定关注" };
-        local.Click += async (_, _) => await ProposeLocalFocus(focus, local);
+        local.Click += async (_, _) => await Extract(local, focus);
         settingsContent.Children.Add(local);
 
         // Suggestions are computed once, when the page is built, from the current snapshot and
@@ -76,7 +76,7 @@ public sealed partial class MainWindow : Window
                         focus.Text = string.Join("、", lines.Append(candidate.Tag.Name));
                     }
                 });
-                settingsContent.Children.Add(Card(Split(Label(evidences, 13, foreground: Secondary), add)));
+                settingsContent.Children.Add(Card(Split(Label(evidences, 13, brush: Secondary), add)));
             }
         }
 
@@ -101,7 +101,7 @@ public sealed partial class MainWindow : Window
             var entry = new TextBox { Header = field.title, Text = remembered?.Text ?? "", AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 55 };
             editor.Children.Add(entry);
             // The timestamp label stays empty until the field has been saved at least once.
-            var source = Label(remembered is null ? "" : $"本人填写 · {remembered.UpdatedAt.ToLocalTime():yyyy-MM-dd HH:mm}", 12, foreground: Secondary);
+            var source = Label(remembered is null ? "" : $"本人填写 · {remembered.UpdatedAt.ToLocalTime():yyyy-MM-dd HH:mm}", 12, brush: Secondary);
             editor.Children.Add(source);
             editor.Children.Add(Button("保存" + field.title, () =>
             {
@@ -184,7 +184,7 @@ public sealed partial class MainWindow : Window
 
     private void Backup()
     {
-        var export = Button("导出本机快照", async () => await ShowSnapshot());
+        var export = Button("导出本机快照", () => ExportTasks_Click(this, new RoutedEventArgs()));
         // Exporting is disabled when mayWrite is false, while checking or restoring a backup stays
         // available.
         export.IsEnabled = mayWrite;
@@ -202,14 +202,14 @@ public sealed partial class MainWindow : Window
         };
         var details = Stack(4);
         details.Children.Add(Label("VelsaRel", 24, true));
-        details.Children.Add(Label("版本 " + AppVersion(), 13, foreground: Secondary));
+        details.Children.Add(Label("版本 " + AppVersion(), 13, brush: Secondary));
         details.Children.Add(Empty("© 2026 VelsaRel"));
         settingsContent.Children.Add(Split(icon, details, true));
 
         settingsContent.Children.Add(Divider());
         settingsContent.Children.Add(Label("软件更新", 16, true));
         settingsContent.Children.Add(Empty("通过 Windows 应用安装程序安装后，可按发行渠道的设置自动检查和安装更新。"));
-        settingsContent.Children.Add(Button("检查新版本", async () => await CheckAppUpdate()));
+        settingsContent.Children.Add(Button("检查新版本", () => CheckForUpdates_Click(this, new RoutedEventArgs())));
     }
 
     /// <summary>
@@ -465,7 +465,7 @@ public sealed partial class MainWindow : Window
         {
             var titleBar = AppWindow.TitleBar;
             var background = paper;
-            var foreground = ColorBrush(shell.ActualTheme == ElementTheme.Dark ? 0xECF0F5 : 0x21354E).Color;
+            var foreground = ColorBrush(shell.ActualTheme == ElementTheme.Dark ? 0xECF0F5u : 0x21354Eu).Color;
             titleBar.BackgroundColor = background;
             titleBar.ForegroundColor = foreground;
             titleBar.ButtonBackgroundColor = background;

@@ -71,7 +71,7 @@ public sealed partial class MainWindow
             var body = Stack(6);
             body.Children.Add(Label(proposal.Topic.Trim(), 18, true));
             foreach (var item in sources) body.Children.Add(
-                Label(item.Title, 13, secondaryBrush: Secondary));
+                Label(item.Title, 13, brush: Secondary));
             if (focus.Text != priorFocus ||
                 await Dialog("采用本机模型的关注草稿？", body, "加入草稿", "取消").ShowAsync() != ContentDialogResult.Primary)
                 return;
@@ -129,7 +129,7 @@ public sealed partial class MainWindow
         {
             Tasks = editor.IsNew ? [.. snapshot.Tasks, item] :
                 snapshot.Tasks.Select(task => task.Id == item.Id ? item : task).ToArray(),
-            Tags = [.. snapshot.Tags ?? [], .. editor.NewTags.Where(tag => !snapshot.TagById(tag.Id).HasValue)],
+            Tags = [.. snapshot.Tags ?? [], .. editor.NewTags.Where(tag => !(snapshot.Tags ?? []).Any(existing => existing.Id == tag.Id))],
         };
         // next replaces the task by Id or appends it when new, and adds only editor tags whose Id
         // the snapshot lacks, treating missing Tags as empty. The finally re-enables the panel

@@ -56,6 +56,7 @@ public sealed partial class MainWindow : Window
         // In high-contrast mode the system text brush replaces the palette's sidebar colour, so
         // the sidebar follows the system colour scheme.
         var ink = highContrast ? ResourceBrush("TextFillColorPrimaryBrush") : ColorBrush(palette.SidebarInk, 255);
+        Button Nav(string label, string key, string glyph, TaskTag? tag = null) => NavigationButton(label, key, glyph, ink!, highContrast, tag);
         var title = Heading("VelsaRel", 23); title.FontWeight = FontWeights.SemiBold; title.Foreground = ink; title.TextWrapping = TextWrapping.NoWrap; title.TextTrimming = TextTrimming.CharacterEllipsis; title.Margin = new(0, 0, 0, 20);
         sidebar.Children.Add(title);
         content.Children.Add(Nav("Today", "today", "\uE706"));
@@ -178,8 +179,8 @@ public sealed partial class MainWindow : Window
     async Task OpenTask(TaskItem task)
     {
         // Returns when writing is not allowed, work is running, or this task is already open.
-        // CanLeaveEditor is awaited last, so it is asked only when the other checks pass.
-        if (!mayWrite || working || editor?.Item.Id == task.Id || !await CanLeaveEditor()) return;
+        // ConfirmDiscardEditorAsync is awaited last, so it is asked only when the other checks pass.
+        if (!mayWrite || working || editor?.Item.Id == task.Id || !await ConfirmDiscardEditorAsync()) return;
         showConversation = false;
         // The snapshot's item with the same Id is preferred so the editor starts from current
         // data; the passed item is used only if the snapshot has none.
@@ -195,16 +196,6 @@ public sealed partial class MainWindow : Window
         if (taskId is { } id && taskButtons.TryGetValue(id, out var button) && button.Focus(FocusState.Programmatic)) return;
         if (page is "today" && composer.IsEnabled) composer.Focus(FocusState.Programmatic);
     });
-
-    async void UpdateFocus()
-    {
-        // While any uncompleted task is being changed in the background, a notice is shown and the
-        // background state refreshed, and no focus is created.
-        if (snapshot.Tasks.Any(item => item.Completed is null && item.BackgroundState == BackgroundItemState.Working)) { Report("Copilot 正在后台修改任务，可回到设置取消。", InfoBarSeverity.Informational, null!); await RefreshBackground(); return; }
-        if (editor is not null && !await CanLeaveEditor()) return;
-        Report(await CreateFocus(DataFolder), InfoBarSeverity.Success);
-        RenderPage();
-    }
 
     bool SaveFocus(string text)
     {

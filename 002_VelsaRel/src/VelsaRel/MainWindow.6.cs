@@ -23,6 +23,17 @@ namespace VelsaRel;
 
 public sealed partial class MainWindow : Window
 {
+    /// <summary>
+    /// The open editor's draft and controls, set each time RenderEditor builds them.
+    /// </summary>
+    EditorDraft draft = null!;
+    TextBox instruction = null!, tagName = null!;
+    Button clear = null!, action = null!, submit = null!, remove = null!, addDate = null!, clearPlan = null!, plan = null!, reminder = null!, addTag = null!, tagCreate = null!, tagCancel = null!;
+    CalendarDatePicker dueDate = null!, plannedDate = null!;
+    StackPanel tags = null!, tagEntry = null!, attachments = null!;
+    ComboBox tagColor = null!;
+    TextBlock tagNotice = null!;
+
     async void DeleteCurrentTask()
     {
         // Does nothing while a commit is running or when the editor shows something other than
@@ -52,9 +63,11 @@ public sealed partial class MainWindow : Window
         RenderAttachments();
     }
 
+    void RenderAttachments() => ShowAttachments(draft, attachments);
+
     async void PreviewAttachment(Attachment existing)
     {
-        await Preview(existing);
+        await OpenAttachmentAsync(existing);
     }
 
     void ConfigureEditorControls()
@@ -68,11 +81,10 @@ public sealed partial class MainWindow : Window
             instruction.Text = "";
             instruction.Focus(FocusState.Programmatic);
         };
-        // A blank or whitespace-only instruction makes the click do nothing.
-        submit.Click += async (_, _) => { if (!string.IsNullOrWhiteSpace(draft.Instruction)) await SaveEditor(); };
         // When the draft carries a previewed instruction, the box takes focus on load with the
         // caret placed after the last character.
         instruction.Loaded += (_, _) => { if (draft.PreviewedInstruction is not null) { instruction.Focus(FocusState.Programmatic); instruction.SelectionStart = instruction.Text.Length; } };
+        UpdateInstructionActions();
     }
 
     void UpdateInstructionActions()
@@ -140,7 +152,7 @@ public sealed partial class MainWindow : Window
         var time = new TimePicker { Header = "时间", ClockIdentifier = "24HourClock", MinuteIncrement = 1, SelectedTime = new TimeSpan(existing.Hour, existing.Minute, 0) };
         var error = Label("", 12, false, Secondary);
         error.Visibility = Visibility.Collapsed;
-        var content = Stack(10, stretch: false);
+        var content = Stack(10);
         content.MinWidth = 250;
         content.Children.Add(date);
         content.Children.Add(time);
@@ -204,6 +216,7 @@ public sealed partial class MainWindow : Window
         // Typing hides any old notice, and create is enabled only for a non-blank name.
         tagName.TextChanged += (_, _) => { tagCreate.IsEnabled = !string.IsNullOrWhiteSpace(tagName.Text); tagNotice.Visibility = Visibility.Collapsed; };
         tagCreate.Click += (_, _) => finish();
+        BindReturn(tagName, finish);
         tagCancel.Click += (_, _) => CancelTagEntry();
         RefreshTags();
     }

@@ -55,7 +55,7 @@ public sealed partial class MainWindow : Window
             // Secondary discards; the close button or any dismissal returns false.
             return result switch
             {
-                ContentDialogResult.Primary => await SaveEditorAsync(),
+                ContentDialogResult.Primary => await Confirm(),
                 ContentDialogResult.Secondary => true,
                 _ => false
             };
@@ -165,7 +165,7 @@ public sealed partial class MainWindow : Window
         try
         {
             // The export runs on the thread pool and returns the path that is then launched.
-            path = await Task.Run(() => store.ExportAttachment(attachment));
+            path = await Task.Run(() => store.PreparePreview(attachment));
             // A false result means no app is registered for the file. Read, validation and COM
             // errors are reported below, and other exceptions propagate.
             if (!await Launcher.LaunchFileAsync(await StorageFile.GetFileFromPathAsync(path))) Report("Windows 找不到可以打开该附件的应用。", InfoBarSeverity.Warning);

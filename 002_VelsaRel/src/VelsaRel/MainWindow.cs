@@ -48,10 +48,13 @@ public sealed partial class MainWindow : Window
     private readonly CloudTaskModel model = new(modelHttp);
     private static readonly CultureInfo Chinese = CultureInfo.GetCultureInfo("zh-CN");
     /// <summary>
-    /// The task store and the device preferences both load from this folder under local application
+    /// The task store and the device preferences both load from this folder: VELSAREL_DATA_DIR when
+    /// it is set, as App reads it to keep one instance per folder, else one under local application
     /// data.
     /// </summary>
-    private static readonly string DataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VelsaRel");
+    private static readonly string DataFolder = string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("VELSAREL_DATA_DIR"))
+        ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VelsaRel")
+        : Path.GetFullPath(Environment.GetEnvironmentVariable("VELSAREL_DATA_DIR")!);
     private readonly TaskStore store = new(DataFolder);
     private readonly TextBox composer;
     private readonly Grid shell, workspace;
@@ -104,8 +107,8 @@ public sealed partial class MainWindow : Window
     private const int WideWorkspaceWidth = 960;
     private const int SidebarWidth = 172, TaskPanelWidth = 350;
     private bool? localMemoryReady;
-    private DevicePreferences preferences = DevicePreferences.Load(DataFolder);
-    private SolidColorBrush accent = new(ParseColor(DevicePreferences.DefaultAccent));
+    private DevicePreferences preferences = new();
+    private SolidColorBrush accent = ColorBrush(PaletteFor("blue", false).Accent);
     private ModelProvider modelSettingsProvider = CloudTaskModel.Providers[0];
     private Grid? modelSettingsView;
     private PasswordBox? modelKeyInput;
@@ -148,7 +151,7 @@ public sealed partial class MainWindow : Window
         // Whether text is present decides between a capture button and an empty new-task button,
         // and whether send is enabled.
         bool output = !string.IsNullOrWhiteSpace(composer.Text);
-        var dictate = CircleButton("\uE720", "语音输入", async () => { await Dictate(composer); });
+        var dictate = CircleButton("\uE720", "语音输入", async () => { await RecognizeSpeechAsync(composer); });
         dictate.IsEnabled = !working;
         composerActions.Children.Add(dictate);
         if (output) composerActions.Children.Add(Primary("直接记下来", () => StartIntake(true)));
@@ -468,65 +471,44 @@ public sealed partial class MainWindow : Window
         // Rebuilds the whole panel from the draft, so every control reads its value from
         // editor.Item.
         if (editor is not { } draft) return;
+        this.draft = draft;
         panelHeader.Children.Clear(); panelContent.Children.Clear(); panelFooter.Children.Clear();
         var item = draft.Item;
-        var submit = Primary(draft.IsNew ? "确认添加" : "保存", SaveEditor);
+        submit = Primary(draft.IsNew ? "确认添加" : "保存", SaveEditor);
         submit.CornerRadius = new(7);
         // A draft that needs preview can be submitted even with a blank title.
         submit.IsEnabled = !string.IsNullOrWhiteSpace(draft.Item.Title) || draft.NeedsPreview;
         var heading = Label(draft.IsNew ? "确认任务" : "编辑任务", 17, true);
-        if (draft.FromThread) panelHeader.Children.Add(Split(heading, AccentButton("返回对话", () => OpenThreadDraft(lastProposal, false), null, false)));
+        if (draft.FromThread) panelHeader.Children.Add(Split(heading, AccentButton("返回对话", () => ParkEditorDraft(draft), null, false)));
         else panelHeader.Children.Add(heading);
         // Existing tasks get the instruction bar above the fields.
-        if (!draft.IsNew) panelContent.Children.Add(InstructionBar(draft, submit));
+        if (!draft.IsNew) { panelContent.Children.Add(InstructionBar(draft, submit)); ConfigureEditorControls(); }
         var title = new TextBox { PlaceholderText = "任务标题", Text = item.Title, MinHeight = 26 };
         Name(title, "任务标题");
-        // Each edit replaces editor.Item with a copy, and the submit button follows whether the
-        // title is blank.
-        title.TextChanged += (_, _) => { if (editor is not null) { editor.Item = editor.Item with { Title = title.Text }; submit.IsEnabled = !string.IsNullOrWhiteSpace(title.Text); } };
+        // Each edit replaces the draft's item with a copy, and the submit button follows whether the
+        // title is blank or a preview is pending.
+        title.TextChanged += (_, _) => OnEditorTitleChanged(draft, title, submit);
         panelContent.Children.Add(title);
         panelContent.Children.Add(ScheduleFields(draft));
         panelContent.Children.Add(TagFields(draft));
+        ConfigureEditorFields();
         var notes = new TextBox { Text = item.Notes, PlaceholderText = "添加备注…", AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 108 };
         Name(notes, "备注");
         ScrollViewer.SetVerticalScrollBarVisibility(notes, ScrollBarVisibility.Auto);
-        notes.TextChanged += (_, _) => { if (editor is not null) editor.Item = editor.Item with { Notes = notes.Text }; };
+        notes.TextChanged += (_, _) => OnEditorNotesChanged(draft, notes);
         var notesGroup = Stack(6);
         notesGroup.Children.Add(Label("备注", 12, false, Secondary));
         notesGroup.Children.Add(notes);
         panelContent.Children.Add(notesGroup);
         var attachmentGroup = Stack(8);
         attachmentGroup.Children.Add(Label("附件", 12, false));
-        // The container must be assigned before RenderAttachments, which draws into it.
-        draft.Attachments = Stack(5);
-        attachmentGroup.Children.Add(draft.Attachments);
-        draft.RenderAttachments();
-        attachmentGroup.Children.Add(AccentButton("添加附件", async () =>
-        {
-            if (editor is not { } current) return;
-            var picker = new FileOpenPicker { SuggestedStartLocation = PickerLocationId.Desktop };
-            picker.FileTypeFilter.Add("*");
-            InitializeWithWindow(picker);
-            foreach (var file in await picker.PickMultipleFilesAsync())
-            {
-                // An oversized file is skipped with an alert, and the remaining files are still
-                // processed.
-                if ((await file.GetBasicPropertiesAsync()).Size > AttachmentVault.MaximumSize) { Alert($"“{file.Name}”超过 20 MB，请选择更小的文件。"); continue; }
-                // The 200-attachment limit ends the loop at once.
-                if (current.Item.Attachments.Count >= 200) { Alert("每个任务最多保存 200 个附件。"); break; }
-                current.Item = current.Item with { Attachments = [.. current.Item.Attachments, new AttachmentRecord(file.Path, file.Name, "")] };
-            }
-            // Redrawn and marked changed once, after all picked files are handled.
-            current.RenderAttachments(); current.MarkChanged();
-        }, "\uE723", true));
+        // The panel must be assigned before RenderAttachments, which draws into it.
+        attachments = Stack(5);
+        attachmentGroup.Children.Add(attachments);
+        RenderAttachments();
+        attachmentGroup.Children.Add(AccentButton("添加附件", () => AddAttachments(draft, attachments), "\uE723", true));
         panelContent.Children.Add(attachmentGroup);
-        if (!draft.IsNew) panelContent.Children.Add(QuietButton("删除任务", async () =>
-        {
-            if (editor is not { } current || string.IsNullOrWhiteSpace(current.Item.Title)) return;
-            // Deletes only after Mutable passes and the user confirms. The store works from the
-            // current snapshot, and the result is applied before the editor closes.
-            if (Mutable() && await Confirm($"删除“{current.Item.Title}”？", "删除", true)) { Apply(store.Delete(snapshot, current.Item.Id)); CloseEditor(false); }
-        }));
+        if (!draft.IsNew) panelContent.Children.Add(QuietButton("删除任务", DeleteCurrentTask));
         var footerActions = Stack(8, true);
         footerActions.HorizontalAlignment = HorizontalAlignment.Right;
         footerActions.Children.Add(AccentButton("取消", CloseEditor, null, true));

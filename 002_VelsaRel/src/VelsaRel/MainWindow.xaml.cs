@@ -1,4 +1,8 @@
 /*
+ * Builds the main window: the constructor creates the sidebar, the workspace with its list, side
+ * panel and composer, loads preferences and the task store and wires the window's events.
+ * RenderPage draws the Today, all-tasks, tag and settings pages, and Commit saves a new snapshot
+ * through the store, keeping the previous one for Undo.
  * Lays out the main window's panes to suit its width and state, and stops list changes and window
  * closing while a draft is open or work is running. It also supplies small builders for labels,
  * buttons, cards and two-column grids that the window's pages are assembled from. The model
@@ -9,6 +13,8 @@
  */
 using System.IO;
 using System.Runtime.InteropServices;
+using Windows.Graphics;
+using Windows.System;
 using Windows.Storage.Pickers;
 using Windows.Storage;
 using WinRT.Interop;
@@ -18,6 +24,232 @@ namespace VelsaRel;
 
 public sealed partial class MainWindow : Window
 {
+    public MainWindow()
+    {
+        today = LocalToday();
+        Title = "VelsaRel";
+        composer = new TextBox { PlaceholderText = "写下要做的事，例如：明天下午3点提醒我交报告", AcceptsReturn = false, BorderThickness = new(0), Background = ColorBrush(0u, 0) };
+        Name(composer, "新任务");
+        composerActions = Stack(6, true);
+        composerActions.VerticalAlignment = VerticalAlignment.Center;
+        composerBar = new Border { Child = Split(composer, composerActions), Padding = new(12, 8, 8, 8), CornerRadius = new(12), BorderThickness = new(1) };
+        resumeButton = QuietButton("继续梳理", ResumeConversation);
+        undoButton = Button("撤销", TryUndo);
+        status = new InfoBar { IsOpen = false };
+        var actions = Stack(8, true);
+        actions.Children.Add(resumeButton);
+        actions.Children.Add(undoButton);
+        bottomBar = Stack(8);
+        bottomBar.Padding = new(28, 8, 28, 18);
+        bottomBar.Children.Add(status);
+        bottomBar.Children.Add(composerBar);
+        bottomBar.Children.Add(actions);
+        mainContent = Stack(14);
+        mainContent.Padding = new(28, 28, 28, 28);
+        mainScroll = new ScrollViewer { Content = mainContent };
+        workspaceWash = new Border { Height = 220, VerticalAlignment = VerticalAlignment.Top, IsHitTestVisible = false };
+        panelHeader = Stack(10);
+        panelContent = Stack(12);
+        panelFooter = Stack(10);
+        panelScroll = new ScrollViewer { Content = panelContent };
+        var panel = new Grid { Padding = new(20), RowSpacing = 12 };
+        panel.RowDefinitions.Add(new() { Height = GridLength.Auto });
+        panel.RowDefinitions.Add(new() { Height = new(1, GridUnitType.Star) });
+        panel.RowDefinitions.Add(new() { Height = GridLength.Auto });
+        Grid.SetRow(panelScroll, 1);
+        Grid.SetRow(panelFooter, 2);
+        panel.Children.Add(panelHeader);
+        panel.Children.Add(panelScroll);
+        panel.Children.Add(panelFooter);
+        panelBorder = new Border { Child = panel, Width = TaskPanelWidth, BorderThickness = new(1, 0, 0, 0) };
+        // The workspace holds the list and bottom bar in column 0 and the side panel, over the whole
+        // height, in column 1; Arrange moves the panel over the list when the window is narrow.
+        workspace = new Grid();
+        workspace.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
+        workspace.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
+        workspace.RowDefinitions.Add(new() { Height = new(1, GridUnitType.Star) });
+        workspace.RowDefinitions.Add(new() { Height = GridLength.Auto });
+        Grid.SetColumnSpan(workspaceWash, 2);
+        Grid.SetRow(bottomBar, 1);
+        Grid.SetRowSpan(panelBorder, 2);
+        workspace.Children.Add(workspaceWash);
+        workspace.Children.Add(mainScroll);
+        workspace.Children.Add(bottomBar);
+        workspace.Children.Add(panelBorder);
+        sidebar = new Grid();
+        shell = new Grid();
+        shell.ColumnDefinitions.Add(new() { Width = new(SidebarWidth) });
+        shell.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
+        Grid.SetColumn(workspace, 1);
+        shell.Children.Add(sidebar);
+        shell.Children.Add(workspace);
+        Content = shell;
+        // The window opens wide enough for the list and the side panel side by side.
+        double scale = GetDpiForWindow(WindowNative.GetWindowHandle(this)) / 96d;
+        AppWindow.Resize(new SizeInt32((int)((SidebarWidth + TaskPanelWidth + 620) * scale), (int)(760 * scale)));
+
+        LoadPreferences();
+        try
+        {
+            var (loaded, usedBackup) = store.Load();
+            snapshot = loaded;
+            expectedSnapshotId = loaded.SnapshotId;
+            mayWrite = true;
+            if (usedBackup) Report("任务清单无法读取，已从上一份清单恢复。", InfoBarSeverity.Warning);
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException or System.Text.Json.JsonException)
+        {
+            // Nothing is written over a library that cannot be read.
+            Report("本机任务无法读取，当前为只读模式。", InfoBarSeverity.Error);
+        }
+
+        Activated += OnActivated;
+        Closed += OnClosed;
+        AppWindow.Closing += OnWindowClosing;
+        shell.SizeChanged += OnShellSizeChanged;
+        shell.ActualThemeChanged += OnTheme;
+        tick.Tick += OnDayChanged;
+        tick.Start();
+        composer.TextChanged += OnComposerTextChanged;
+        BindReturn(composer, OnComposerSubmitted);
+        Shortcut(VirtualKey.N, VirtualKeyModifiers.Control, NewTask);
+        Shortcut(VirtualKey.Z, VirtualKeyModifiers.Control, TryUndo);
+        Shortcut(VirtualKey.S, VirtualKeyModifiers.Control, TrySave);
+        Shortcut(VirtualKey.Escape, VirtualKeyModifiers.None, OnEscape);
+        StartNotifications();
+        ApplyTheme();
+        RenderPage();
+    }
+
+    /// <summary>
+    /// Rebuilds the main list for the current page, then the sidebar and composer.
+    /// </summary>
+    private void RenderPage()
+    {
+        mainContent.Children.Clear();
+        taskButtons.Clear();
+        // A tag page whose tag is gone, for example after an undo, falls back to all tasks.
+        TaskTag? tag = Tags.FirstOrDefault(item => page == $"tag:{item.Id}");
+        if (page.StartsWith("tag:") && tag is null) page = "all";
+        if (page == "settings") RenderSettings();
+        else if (page == "today") RenderToday();
+        else
+        {
+            mainContent.Children.Add(Heading(tag?.Name ?? "全部任务", 38));
+            var open = snapshot.Tasks.Where(task => task.CompletedAt is null && (tag is null || task.HasTag(tag.Id))).ToArray();
+            foreach (var task in open) mainContent.Children.Add(TaskRow(task));
+            if (open.Length == 0) mainContent.Children.Add(Empty(tag is null ? "没有未完成的任务。" : "这个标签下没有未完成的任务。"));
+        }
+        BuildNavigation();
+        RenderComposer();
+        Arrange();
+    }
+
+    private void RenderToday()
+    {
+        mainContent.Children.Add(Heading("Today", 38));
+        mainContent.Children.Add(Empty(today.ToString("M月d日 dddd", Chinese)));
+        var planned = snapshot.Tasks.Where(task => task.IsToday(today)).OrderByDescending(task => task.Priority).ToArray();
+        foreach (var task in planned) mainContent.Children.Add(TaskRow(task));
+        if (planned.Length == 0) mainContent.Children.Add(Empty("今天没有安排的任务。"));
+
+        var recommended = Recommendations.For(snapshot.Tasks, today, preferences.Focus).ToArray();
+        var suggestions = Stack(8);
+        foreach (var recommendation in recommended)
+        {
+            suggestions.Children.Add(TaskRow(recommendation.Task));
+            suggestions.Children.Add(Label(recommendation.Reason, 12, brush: Secondary));
+        }
+        if (recommended.Length == 0) suggestions.Children.Add(Empty("暂时没有推荐的任务。"));
+        suggestions.Children.Add(AccentButton("更新近期关注", ConfirmFocus, "\uE70F"));
+        mainContent.Children.Add(Disclosure("推荐", suggestions, showRecommendations, open => showRecommendations = open));
+
+        // Completed tasks of the past seven days, newest day first; the copy holds each day and title.
+        var days = snapshot.Tasks.Where(task => task.CompletedAt is not null).GroupBy(task => CompletionDay(task)!.Value)
+            .Where(InPastWeek).OrderByDescending(group => group.Key).ToArray();
+        var completed = Stack(8);
+        foreach (var day in days)
+        {
+            completed.Children.Add(Label(day.Key.ToString("M月d日 dddd", Chinese), 12, true, Secondary));
+            foreach (var task in day) completed.Children.Add(TaskRow(task));
+        }
+        if (days.Length == 0) completed.Children.Add(Empty("最近七天还没有完成的任务。"));
+        else completed.Children.Add(Button("复制完成记录", () => CopyReport(string.Join("\n", days.SelectMany(day => day.Select(task => $"{day.Key:yyyy-MM-dd} {task.Title}"))))));
+        mainContent.Children.Add(Disclosure("已完成", completed, showCompleted, open => showCompleted = open));
+    }
+
+    /// <summary>
+    /// One task: a check box that completes or reopens it, its title as the button that opens the
+    /// editor, its tags and its dates.
+    /// </summary>
+    private FrameworkElement TaskRow(TaskItem task)
+    {
+        bool done = task.CompletedAt is not null;
+        var check = new CheckBox { IsChecked = done, MinWidth = 32 };
+        Name(check, (done ? "重新打开：" : "完成：") + task.Title);
+        // The box shows the stored state until the commit redraws the page.
+        check.Click += (_, _) => { check.IsChecked = done; Toggle(task, done); };
+        var title = QuietButton(task.Title, () => StartOpenTask(task));
+        taskButtons[task.Id] = title;
+        var details = Stack(6, true);
+        foreach (var tag in Tags.Where(tag => task.HasTag(tag.Id))) details.Children.Add(TagPill(tag));
+        if (task.DueOn is { } due) details.Children.Add(Label("截止 " + due.ToString("M月d日", Chinese), 12, brush: Secondary));
+        if (task.PlannedOn is { } planned && task.PlannedOn != today) details.Children.Add(Label("安排 " + planned.ToString("M月d日", Chinese), 12, brush: Secondary));
+        if (task.ReminderAt is { } reminder) details.Children.Add(Label("提醒 " + reminder.ToLocalTime().ToString("M月d日 HH:mm", Chinese), 12, brush: Secondary));
+        var text = Stack(2);
+        text.Children.Add(title);
+        if (details.Children.Count > 0) text.Children.Add(details);
+        return Split(check, text, true);
+    }
+
+    /// <summary>
+    /// Leaving an editor asks first when it holds unsaved changes; the new page is drawn only after
+    /// the editor is saved or discarded.
+    /// </summary>
+    private async Task Navigate(string key)
+    {
+        if (working || !await ConfirmDiscardEditorAsync()) return;
+        editor = null;
+        if (key != "settings") LeaveModelSettings();
+        page = key;
+        RenderPage();
+    }
+
+    /// <summary>
+    /// Saves next through the store against the snapshot last loaded or saved. On success the
+    /// previous snapshot is kept for Undo, reminders follow the new tasks and the page is redrawn;
+    /// quiet leaves the report to the caller. A store error is reported and changes nothing.
+    /// </summary>
+    private async Task<bool> Commit(Snapshot next, string message, IEnumerable<AttachmentSource>? sources = null, bool quiet = false)
+    {
+        if (!mayWrite || working) return false;
+        working = true;
+        try
+        {
+            var saved = await Task.Run(() => store.Save(next, expectedSnapshotId, sources));
+            undo = snapshot;
+            snapshot = saved;
+            expectedSnapshotId = saved.SnapshotId;
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException or System.Text.Json.JsonException)
+        {
+            Report("任务没有保存：" + error.Message, InfoBarSeverity.Error);
+            return false;
+        }
+        finally { working = false; }
+        scheduledReminders = SyncSystemReminders();
+        RenderPage();
+        if (!quiet) Report(message);
+        return true;
+    }
+
+    private async void Undo()
+    {
+        if (undo is not { } previous) return;
+        if (await Commit(previous, "已撤销上一次修改。")) undo = null;
+        Arrange();
+    }
+
     /// <summary>
     /// Stamps the update time, then builds a new task array in which the entry with the same Id is
     /// swapped for the changed copy, and hands the new snapshot to Commit; if no Id matches, the
@@ -87,7 +319,7 @@ public sealed partial class MainWindow : Window
         // closing is refused without a prompt.
         if (allowClose || (editor is null && !working)) return;
         args.Cancel = true;
-        if (working || !await CanLeaveEditor()) return;
+        if (working || !await ConfirmDiscardEditorAsync()) return;
         allowClose = true;
         Close();
     }
@@ -397,7 +629,7 @@ public sealed partial class MainWindow : Window
                 Button("更换密钥", EditModelKey),
                 test,
                 Button("移除密钥", () => RemoveModelSettingsKey(provider))));
-            if (!isDefault) detail.Children.Add(Primary("设为默认", async () => await ConfirmDefaultModel(provider)));
+            if (!isDefault) detail.Children.Add(Primary("设为默认", async () => await OfferModelDefaultAsync(provider)));
         }
         else
         {
