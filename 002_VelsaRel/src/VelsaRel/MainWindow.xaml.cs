@@ -188,7 +188,11 @@ public sealed partial class MainWindow : Window
         var check = new CheckBox { IsChecked = done, MinWidth = 32 };
         Name(check, (done ? "重新打开：" : "完成：") + task.Title);
         // The box shows the stored state until the commit redraws the page.
-        check.Click += (_, _) => { check.IsChecked = done; Toggle(task, done); };
+        check.Click += (_, _) =>
+        {
+            check.IsChecked = done;
+            Toggle(task, done);
+        };
         var title = QuietButton(task.Title, () => StartOpenTask(task));
         taskButtons[task.Id] = title;
         var details = Stack(6, true);
@@ -236,7 +240,10 @@ public sealed partial class MainWindow : Window
             Report("任务没有保存：" + error.Message, InfoBarSeverity.Error);
             return false;
         }
-        finally { working = false; }
+        finally
+        {
+            working = false;
+        }
         scheduledReminders = SyncSystemReminders();
         RenderPage();
         if (!quiet) Report(message);
