@@ -1,6 +1,7 @@
 /*
  * Builds and drives the task editor inside the main window, including the instruction bar, the
- * date, reminder and tag fields, and the check that the on-device language model is ready. A typed instruction flows from InstructionBar into the draft, then Confirm runs
+ * date, reminder and tag fields, and the check that the on-device language model is ready. A
+ * typed instruction flows from InstructionBar into the draft, then Confirm runs
  * PrepareInstruction, which either parses it on the device or sends it to the active cloud
  * provider once PromptForEditModelAsync gets consent. PreviewInstruction records the result, and
  * only a draft previewed for its current instruction is saved. The shared `working` flag keeps

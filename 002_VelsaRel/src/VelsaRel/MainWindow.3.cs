@@ -135,7 +135,7 @@ void History()
 // Completed tasks are grouped by local calendar day, newest first. The recap covers today plus the
 // six days before it; for example, on the 10th it starts from the 4th. The copy button appears
 // only when that window has at least one task.
-var groups=snapshot.Tasks.Where(task=>task.CompletedAt!=null).GroupBy(task=>DateOnly.FromDateTime(task.CompletedAt!.Value.LocalDateTime)).OrderByDescending(group=>group.Key).ToArray();var past7=groups.Where(group=>group.Key>=DateOnly.FromDateTime(DateTime.Now).AddDays(-6)).SelectMany(group=>group.Select(task=>"- "+task.Title)).ToArray();if(past7.Length>0){var report="# 近七天完成了 "+past7.Length+" 项\n"+string.Join("\n",past7);settingsContent.Children.Add(Button("复制最近七天回顾",()=>CopyReport(report)));}
+var groups=snapshot.Tasks.Where(task=>task.CompletedAt!=null).GroupBy(task=>DateOnly.FromDateTime(task.CompletedAt!.Value.LocalDateTime)).OrderByDescending(group=>group.Key).ToArray();var past7=groups.Where(group=>group.Key>=DateOnly.FromDateTime(DateTime.Now).AddDays(-6)).SelectMany(group=>group.Select(task=>"- "+task.Title)).ToArray();if(past7.Length>0){var report="# 近七天完成了 "+past7.Length+" 项\n"+string.Join("\n",past7);settingsContent.Children.Add(Button("复制最近七天回顾",()=>CopyReport(report,"回顾已复制，可用于周报")));}
 if(groups.Length==0)settingsContent.Children.Add(Empty("还没有已完成的任务。"));
 // Within each day, tasks are listed with the latest completion first.
 foreach(var group in groups){var section=Stack(5);section.Children.Add(Label(group.Key.ToString("yyyy年M月d日",Chinese),13,true,this.Secondary));foreach(var task in group.OrderByDescending(task=>task.CompletedAt)){var row=Split(Glyph("\uE73E",11,accent),Label(task.Title,14));row.MinHeight=23;section.Children.Add(row);}settingsContent.Children.Add(section);}

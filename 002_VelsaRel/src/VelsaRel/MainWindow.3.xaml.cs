@@ -52,14 +52,14 @@ public sealed partial class MainWindow : Window
     }
     private async void StartOpenTask(TaskItem task) { await OpenTask(task); }
 
-    private void CopyReport(string report)
+    private void CopyReport(string report, string message)
     {
         try
         {
             var package = new DataPackage();
             package.SetText(report);
             Clipboard.SetContent(package);
-            Report("已复制完成日期和标题。", InfoBarSeverity.Success, null);
+            Report(message, InfoBarSeverity.Success, null);
         }
         catch (Exception error) when (error is COMException || error is UnauthorizedAccessException)
         {

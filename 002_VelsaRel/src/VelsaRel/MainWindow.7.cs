@@ -132,7 +132,7 @@ public sealed partial class MainWindow : Window
                 dialog.IsPrimaryButtonEnabled = args.State is SpeechRecognizerState.SpeechDetected or SpeechRecognizerState.Processing;
             });
             // Stopping early makes RecognizeAsync return what it has heard so far.
-            dialog.PrimaryButtonClick += async (_, _) => await recognizer.StopRecognitionAsync();
+            dialog.PrimaryButtonClick += async (_, args) => { args.Cancel = true; dialog.IsPrimaryButtonEnabled = false; await recognizer.StopRecognitionAsync(); };
             // Only a successful, non-blank result counts; anything else throws so that the
             // unavailable message is shown.
             if (await recognizer.RecognizeAsync().AsTask(cancel.Token) is { Status: SpeechRecognitionResultStatus.Success } result && !string.IsNullOrWhiteSpace(result.Text))

@@ -174,7 +174,7 @@ public sealed partial class MainWindow : Window
             foreach (var task in day) completed.Children.Add(TaskRow(task));
         }
         if (days.Length == 0) completed.Children.Add(Empty("最近七天还没有完成的任务。"));
-        else completed.Children.Add(Button("复制完成记录", () => CopyReport(string.Join("\n", days.SelectMany(day => day.Select(task => $"{day.Key:yyyy-MM-dd} {task.Title}"))))));
+        else completed.Children.Add(Button("复制完成记录", () => CopyReport(string.Join("\n", days.SelectMany(day => day.Select(task => $"{day.Key:yyyy-MM-dd} {task.Title}"))), "已复制完成日期和标题。")));
         mainContent.Children.Add(Disclosure("已完成", completed, showCompleted, open => showCompleted = open));
     }
 
@@ -214,6 +214,7 @@ public sealed partial class MainWindow : Window
     {
         if (working || !await ConfirmDiscardEditorAsync()) return;
         editor = null;
+        showConversation = false;
         if (key != "settings") LeaveModelSettings();
         page = key;
         RenderPage();
