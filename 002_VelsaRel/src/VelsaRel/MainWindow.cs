@@ -52,9 +52,9 @@ public sealed partial class MainWindow : Window
     /// it is set, as App reads it to keep one instance per folder, else one under local application
     /// data.
     /// </summary>
-    private static readonly string DataFolder = string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("VELSAREL_DATA_DIR"))
-        ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VelsaRel")
-        : Path.GetFullPath(Environment.GetEnvironmentVariable("VELSAREL_DATA_DIR")!);
+    private static readonly string DataFolder = Environment.GetEnvironmentVariable("VELSAREL_DATA_DIR") is { } dataDirectory && !string.IsNullOrWhiteSpace(dataDirectory)
+        ? Path.GetFullPath(dataDirectory)
+        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VelsaRel");
     private readonly TaskStore store = new(DataFolder);
     private readonly TextBox composer;
     private readonly Grid shell, workspace;
