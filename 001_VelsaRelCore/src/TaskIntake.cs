@@ -142,7 +142,7 @@ public static class TaskIntake
         // deadline lead-in or a label instruction. If none qualifies, the whole input is used.
         var operation = Clauses(input).FirstOrDefault(clause => !Regex.IsMatch(clause, $"{PlanCue}$")
             && !Regex.IsMatch(clause, NotesCue)
-            && !Regex.IsMatch(clause, @"^(?:截止(?:日(?:期)?)?|到期|加上|加个|打上|标签|标为)(?:[:：\s]|$)|^(?:加上|加个|打上).+标签$")) ?? input.Trim();
+            && !Regex.IsMatch(clause, @"^(?:截止(?:日(?:期)?)?|到期|加上|加个|打上|添加|补上|标签)(?:[:：\s]|$)|^(?:加上|加个|打上|添加|补上).+标签$|^(?:标签(?:为|是)|标为|标记为|标成)")) ?? input.Trim();
         // Remove the date phrase only at its extracted position; the body can mention the same weekday.
         operation = Regex.Replace(operation, @$"^{DayPrefix}\s*(?:上午|下午|晚上|凌晨|中午)?\s*", "");
         // This drops a leading time and 提醒我. For example, 明天下午3点提醒我交报告 loses 明天下午 in the previous
