@@ -44,7 +44,8 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             string message = result.Availability is PackageUpdateAvailability.Available or PackageUpdateAvailability.Required ?
                 "有新版，请通过 Windows 应用安装程序更新。" :
                 result.Availability == PackageUpdateAvailability.NoUpdates ? "已是最新版本。" : "暂时无法检查更新。";
-            Report(message, InfoBarSeverity.Success);
+            Report(message, result.Availability is PackageUpdateAvailability.Available or PackageUpdateAvailability.Required or PackageUpdateAvailability.NoUpdates ?
+                InfoBarSeverity.Success : InfoBarSeverity.Warning);
         }
         catch (Exception exception) when (exception is InvalidOperationException or COMException)
         {
