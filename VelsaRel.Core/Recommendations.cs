@@ -17,10 +17,10 @@ public static class Recommendations
         // and 7 or more gives 1.
         var limit = active < 4 ? 3 : active < 7 ? 2 : 1;
         return all.Where(task => task.CompletedAt is null && !task.IsToday(today)).Select(task => Rank(task, today, words))
-            .Where(item => item.score > 0).OrderByDescending(item => item.score).Take(limit).Select(item => item.calm);
+            .Where(item => item.score > 0).OrderByDescending(item => item.score).Take(limit).Select(item => item.recommended);
     }
 
-    private static (int score, Recommendation calm) Rank(TaskItem task, DateOnly today, string[] words)
+    private static (int score, Recommendation recommended) Rank(TaskItem task, DateOnly today, string[] words)
     {
         var tomorrow = task.DueOn == today.AddDays(1);
         var overdue = task.PlannedOn < today;

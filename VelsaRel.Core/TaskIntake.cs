@@ -59,8 +59,8 @@ public static class TaskIntake
 
         // A task with a title but no deadline, no plan date and no reminder on a later day is
         // planned for today.
-        var temporal = !compound && planDates.Length == 0 && title.Length > 0 && singleDeadline is null && (reminder is null || DateOnly.FromDateTime(reminder.Value.LocalDateTime) == today);
-        return new TaskItem { Title = title, DueOn = singleDeadline, PlannedOn = compound || planDates.Length != 1 ? (temporal ? today : null) : planDates[0], ReminderAt = reminder, Notes = string.Join("\n", notes) };
+        var plannedToday = !compound && planDates.Length == 0 && title.Length > 0 && singleDeadline is null && (reminder is null || DateOnly.FromDateTime(reminder.Value.LocalDateTime) == today);
+        return new TaskItem { Title = title, DueOn = singleDeadline, PlannedOn = compound || planDates.Length != 1 ? (plannedToday ? today : null) : planDates[0], ReminderAt = reminder, Notes = string.Join("\n", notes) };
     }
 
     public static string[] ExplicitTags(IEnumerable<string> statements, IEnumerable<TaskTag> knownTags)

@@ -334,10 +334,10 @@ public sealed partial class MainWindow : Window
 
             // The schedule is read back, so a task counts as recorded only if Windows actually
             // kept the new entry.
-            var uncertain = notifier.GetScheduledToastNotifications().Where(item => item.Group == ReminderGroup).Select(item => item.Id).ToHashSet();
+            var scheduledIds = notifier.GetScheduledToastNotifications().Where(item => item.Group == ReminderGroup).Select(item => item.Id).ToHashSet();
             foreach (var (identifier, task) in reminders)
             {
-                if (uncertain.Contains(identifier))
+                if (scheduledIds.Contains(identifier))
                 {
                     recorded.Add(task.Id);
                 }

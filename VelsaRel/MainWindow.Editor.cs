@@ -226,11 +226,11 @@ public sealed partial class MainWindow : Window
         plannedDate = DatePicker(null, draft.Item.PlannedOn);
         plannedDate.HorizontalAlignment = HorizontalAlignment.Left;
         Name(plannedDate, "安排日期");
-        var plandrow = Stack(8, true);
+        var plannedRow = Stack(8, true);
         var plannedLabel = Label("安排日期", 13, false); plannedLabel.VerticalAlignment = VerticalAlignment.Center;
-        plandrow.Children.Add(plannedLabel); plandrow.Children.Add(plannedDate);
-        clearPlan = new Button(); PaintAccentButton(clearPlan, "", "\uE894", accent, false); Name(clearPlan, "清除安排日期"); ToolTipService.SetToolTip(clearPlan, "清除安排日期"); plandrow.Children.Add(clearPlan);
-        fields.Children.Add(plandrow);
+        plannedRow.Children.Add(plannedLabel); plannedRow.Children.Add(plannedDate);
+        clearPlan = new Button(); PaintAccentButton(clearPlan, "", "\uE894", accent, false); Name(clearPlan, "清除安排日期"); ToolTipService.SetToolTip(clearPlan, "清除安排日期"); plannedRow.Children.Add(clearPlan);
+        fields.Children.Add(plannedRow);
         plan = new Button();
         fields.Children.Add(plan);
         reminder = new Button();
@@ -255,7 +255,7 @@ public sealed partial class MainWindow : Window
         tagEntry = Stack(6); tagEntry.Visibility = Visibility.Collapsed;
         tagName = new TextBox { PlaceholderText = "新标签名称", MaxLength = 16 };
         Name(tagName, "新标签名称");
-        // Order must match TaskTag.Colors, which HideTagEntry indexes. Index 2 is the default selection.
+        // Order must match TaskTag.Colors, which AddNewTag indexes. Index 2 is the default selection.
         tagColor = new ComboBox { ItemsSource = new[] { "橙色", "红色", "蓝色", "绿色", "紫色", "粉色" }, SelectedIndex = 2 };
         Name(tagColor, "颜色");
         tagNotice = Label("", 12, false, Secondary); tagNotice.Visibility = Visibility.Collapsed;

@@ -211,7 +211,7 @@ public sealed partial class MainWindow : Window
                 tagNotice.Visibility = Visibility.Visible;
                 tagName.Focus(FocusState.Programmatic);
             }
-            else HideTagEntry(value);
+            else AddNewTag(value);
         }
         // Typing hides any old notice, and create is enabled only for a non-blank name.
         tagName.TextChanged += (_, _) => { tagCreate.IsEnabled = !string.IsNullOrWhiteSpace(tagName.Text); tagNotice.Visibility = Visibility.Collapsed; };
@@ -267,7 +267,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    void HideTagEntry(string value)
+    void AddNewTag(string value)
     {
         // The id is an uppercase GUID string, and the colour is taken from TaskTag.Colors at the
         // picker's selected index.

@@ -198,12 +198,12 @@ public sealed partial class MainWindow : Window
         if (output.Length == 0) { composer.Focus(FocusState.Programmatic); return; }
         // A direct capture, or the lack of a usable provider, goes straight to the editor with
         // tags taken from the text. Otherwise the pattern binds the provider for the conversation.
-        if (direct || ActiveProvider is not { } modelDestination)
+        if (direct || ActiveProvider is not { } activeProvider)
         {
             BeginEditor(TaskIntake.Draft(output, today) with { TagIds = TaskIntake.ExplicitTags([output], Tags) }, true);
             return;
         }
-        threadProvider = modelDestination;
+        threadProvider = activeProvider;
         thread.Add(new("user", output));
         showConversation = true;
         // pendingReply must be set before RequestTurn, which returns at once without it.
