@@ -292,7 +292,7 @@ public sealed partial class MainWindow : Window
     private void Arrange()
     {
         bool detailsPage = editor is not null || showConversation && thread.Count > 0;
-        bool narrow = shell.ActualWidth is > 0 and < 960;
+        bool narrow = shell.ActualWidth is > 0 and < WideWorkspaceWidth;
         shell.ColumnDefinitions[0].Width = new GridLength(shell.ActualWidth is > 0 and < 650 ? 132 : SidebarWidth);
         panelBorder.Visibility = detailsPage ? Visibility.Visible : Visibility.Collapsed;
         mainScroll.Visibility = detailsPage && narrow ? Visibility.Collapsed : Visibility.Visible;
@@ -307,7 +307,7 @@ public sealed partial class MainWindow : Window
         Grid.SetColumn(panelBorder, narrow ? 0 : 1);
         // NaN lets the panel stretch over the single column in narrow mode; otherwise it keeps a
         // fixed 350 px beside the list.
-        panelBorder.Width = narrow ? double.NaN : 350;
+        panelBorder.Width = narrow ? double.NaN : TaskPanelWidth;
     }
 
     private void UpdateDay()
