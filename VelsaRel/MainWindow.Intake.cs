@@ -479,7 +479,7 @@ public sealed partial class MainWindow : Window
         // A draft that needs preview can be submitted even with a blank title.
         submit.IsEnabled = !string.IsNullOrWhiteSpace(draft.Item.Title) || draft.NeedsPreview;
         var heading = Label(draft.IsNew ? "确认任务" : "编辑任务", 17, true);
-        if (draft.FromThread) panelHeader.Children.Add(Split(heading, AccentButton("返回对话", () => ParkEditorDraft(draft), null, false)));
+        if (draft.FromThread) panelHeader.Children.Add(Split(heading, AccentButton("返回对话", () => ParkDraft(draft), null, false)));
         else panelHeader.Children.Add(heading);
         // Existing tasks get the instruction bar above the fields.
         if (!draft.IsNew) { panelContent.Children.Add(InstructionBar(draft, submit)); ConfigureEditorControls(); }

@@ -222,8 +222,6 @@ public sealed partial class MainWindow : Window
         return button;
     }
 
-    private void ParkEditorDraft(EditorDraft draft) { ParkDraft(draft); }
-
     private static void OnEditorTitleChanged(EditorDraft draft, TextBox title, Button submit)
     {
         draft.Item = draft.Item with { Title = title.Text };
